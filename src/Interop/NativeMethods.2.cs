@@ -86,6 +86,10 @@ internal static class NativeMethods
     // GetSystemFirmwareTable provider signature for raw SMBIOS data.
     public const uint FirmwareTableRawSmbios = 0x52534D42; // 'RSMB'
 
+    // DwmGetWindowAttribute attributes
+    public const int DWMWA_EXTENDED_FRAME_BOUNDS = 9;
+    public const int DWMWA_CLOAKED = 14;
+
     [DllImport(User32, EntryPoint = "EnumDisplayMonitors", SetLastError = true)]
     public static extern bool EnumDisplayMonitors(nint hdc, nint lprcClip, MonitorEnumProc lpfnEnum, nint dwData);
 

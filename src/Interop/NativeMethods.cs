@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+
 namespace QSnapCraft.Interop;
 
 public struct POINT {
@@ -20,4 +22,22 @@ public struct RECT {
     /// </summary>
     public readonly PixelRect ToPixelRect() => PixelRect.FromLTRB(Left, Top, Right, Bottom);
     public override readonly string ToString() => $"({Left},{Top})-({Right},{Bottom}) [{Width}x{Height}]";
+}
+
+[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+public struct MONITORINFOEX {
+    public int cbSize;
+    public RECT rcMonitor;
+    public RECT rcWork;
+    public uint dwFlags;
+    /// <summary>CCHDEVICENAME (32) characters, the device name such as \\.\DISPLAY1.</summary>
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+    public string szDevice;
+}
+
+/// <summary>MONITOR_DPI_TYPE for GetDpiForMonitor.</summary>
+public enum MonitorDpiType {
+    Effective = 0,
+    Angular = 1,
+    Raw = 2,
 }

@@ -1,19 +1,5 @@
 namespace QSnapCraft.Licensing;
 
-/// <summary>The outcome of an attempted activation, kept separate from the UI wording.</summary>
-public enum ActivationOutcome
-{
-    Success,
-    EmptyKey,
-    /// <summary>The input is 32 characters / a plain hex string — the machine-ID look, not key shape.</summary>
-    PastingMachineId,
-    /// <summary>Right shape, wrong product prefix — it is another product's code.</summary>
-    ForeignProduct,
-    WrongFormat,
-    /// <summary>Right format, but issued for another machine.</summary>
-    NotForThisMachine,
-}
-
 /// <param name="ProductName">Set only for <see cref="ActivationOutcome.ForeignProduct"/>: the product that owns the code.</param>
 public sealed record ActivationReport(ActivationOutcome Outcome, string Message, string? ProductName = null)
 {

@@ -12,4 +12,6 @@ public enum CaptureLevel
     Control = 1,
     Panel = 2,
     Region = 3,
+    /// <summary>A whole monitor, when no window lies under the cursor.</summary>
+    Desktop = 4,
 }

@@ -420,8 +420,8 @@ public sealed class CaptureSession : IDisposable
         return new CaptureTarget(
             candidate.Bounds,
             CaptureLevel.Panel,
-            title: "面板 · 推测",
-            detail: candidate.Reason,
+            Title: "面板 · 推测",
+            Detail: candidate.Reason,
             window.Hwnd,
             WindowProbe.GetClassName(window.Hwnd),
             window.ProcessId);
@@ -555,8 +555,8 @@ public sealed class CaptureSession : IDisposable
             var target = new CaptureTarget(
                 bounds,
                 level,
-                title: element.Name,
-                detail: element.Describe(),
+                Title: element.Name,
+                Detail: element.Describe(),
                 element.Hwnd,
                 element.ClassName,
                 element.ProcessId);
@@ -591,8 +591,8 @@ public sealed class CaptureSession : IDisposable
         return new CaptureTarget(
             monitor.Bounds,
             CaptureLevel.Desktop,
-            title: "桌面",
-            detail: $"整屏 {monitor.Bounds.Width}×{monitor.Bounds.Height}",
+            Title: "桌面",
+            Detail: $"整屏 {monitor.Bounds.Width}×{monitor.Bounds.Height}",
             IntPtr.Zero,
             "",
             0u);
@@ -603,8 +603,8 @@ public sealed class CaptureSession : IDisposable
         return new CaptureTarget(
             hit.Bounds,
             level,
-            title: hit.Title,
-            detail: WindowProbe.GetClassName(hit.Hwnd),
+            Title: hit.Title,
+            Detail: WindowProbe.GetClassName(hit.Hwnd),
             hit.Hwnd,
             hit.ClassName,
             hit.ProcessId);

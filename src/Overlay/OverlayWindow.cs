@@ -63,11 +63,11 @@ public partial class OverlayWindow : Window
     {
         base.OnSourceInitialized(e);
         IntPtr hwnd = new WindowInteropHelper(this).Handle;
-        int exStyle = NativeMethods.GetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE).ToInt32();
+        int exStyle = NativeMethods.GetWindowLongPtr(hwnd, WindowStyles.GWL_EXSTYLE).ToInt32();
         // Tool window keeps the overlay out of Alt+Tab; no-activate keeps focus with the window
         // underneath.
-        exStyle |= NativeMethods.WS_EX_TOOLWINDOW | NativeMethods.WS_EX_NOACTIVATE;
-        _ = NativeMethods.SetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE, new IntPtr(exStyle));
+        exStyle |= WindowStyles.WS_EX_TOOLWINDOW | WindowStyles.WS_EX_NOACTIVATE;
+        _ = NativeMethods.SetWindowLongPtr(hwnd, WindowStyles.GWL_EXSTYLE, new IntPtr(exStyle));
         // 强制顶置并覆盖整个目标显示器
         _ = NativeMethods.SetWindowPos(
             hwnd,

@@ -171,7 +171,7 @@ public sealed class HotkeyService : IDisposable
 
     private nint WndProcHook(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
     {
-        if (msg == NativeMethods.WM_HOTKEY)
+        if (msg == WindowStyles.WM_HOTKEY)
         {
             var id = wParam.ToInt32();
             if (id == HotkeyId)
