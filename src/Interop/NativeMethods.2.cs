@@ -140,6 +140,9 @@ internal static class NativeMethods
     [DllImport(User32, EntryPoint = "ChildWindowFromPointEx")]
     public static extern nint ChildWindowFromPointEx(nint hwnd, POINT pt, uint flags);
 
+    [DllImport(User32, EntryPoint = "ScreenToClient")]
+    public static extern bool ScreenToClient(nint hwnd, ref POINT lpPoint);
+
     [DllImport(User32, EntryPoint = "GetAncestor")]
     public static extern nint GetAncestor(nint hwnd, uint gaFlags);
 

@@ -86,7 +86,10 @@ public sealed class WindowProbe
         // Bound the descent: a window tree never gets deeper than this in practice.
         for (var depth = 0; depth < OvershootTolerance; depth++)
         {
-            var child = NativeMethods.ChildWindowFromPointEx(current, point, 0);
+            // ChildWindowFromPointEx takes the point in the parent's client coordinates.
+            var clientPoint = point;
+            NativeMethods.ScreenToClient(current, ref clientPoint);
+            var child = NativeMethods.ChildWindowFromPointEx(current, clientPoint, 0);
             // ChildWindowFromPointEx returns the parent itself when no child covers the point,
             // which ends the descent.
             if (child == nint.Zero || child == current || !NativeMethods.IsWindowVisible(child))
