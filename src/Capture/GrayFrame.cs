@@ -12,7 +12,7 @@ internal sealed class GrayFrame
 {
     private readonly byte[] _gray;
 
-    private GrayFrame(byte[] gray, int width, int height, PixelRect origin)
+    internal GrayFrame(byte[] gray, int width, int height, PixelRect origin)
     {
         _gray = gray;
         Width = width;
