@@ -1,0 +1,96 @@
+using QSnapCraft.Capture;
+using QSnapCraft.Interop;
+using Xunit;
+
+namespace QSnapCraft.Tests;
+
+/// <summary>Panel growth and edge snapping on synthetic gray frames.</summary>
+public sealed class CaptureRulesTests
+{
+    private const byte Background = 240;
+    private const byte Line = 150;
+
+    /// <summary>A left monitor's frame: pixel 0,0 sits at screen -300,40.</summary>
+    private static readonly PixelRect Origin = new(-300, 40, 240, 160);
+
+    private static byte[] Blank() => Enumerable.Repeat(Background, Origin.Width * Origin.Height).ToArray();
+
+    private static void DrawRow(byte[] gray, int y, int x0, int x1)
+    {
+        for (var x = x0; x < x1; x++) gray[y * Origin.Width + x] = Line;
+    }
+
+    private static void DrawColumn(byte[] gray, int x, int y0, int y1)
+    {
+        for (var y = y0; y < y1; y++) gray[y * Origin.Width + x] = Line;
+    }
+
+    private static GrayFrame Frame(byte[] gray) => new(gray, Origin.Width, Origin.Height, Origin);
+
+    [Fact]
+    public void PanelGrowsToTheSidebarSplitOffByOnePixelLines()
+    {
+        // Toolbar line at row 20 across the window; sidebar line at column 60 below it.
+        var gray = Blank();
+        DrawRow(gray, 20, 0, Origin.Width);
+        DrawColumn(gray, 60, 21, Origin.Height);
+        var grower = new RegionGrower(Frame(gray));
+
+        var panel = grower.Grow(Origin.X + 30, Origin.Y + 90, Origin);
+
+        Assert.NotNull(panel);
+        Assert.Equal(new PixelRect(Origin.X, Origin.Y + 21, 60, Origin.Height - 21), panel.Value.Bounds);
+        Assert.Equal("上、右侧分隔线围出", panel.Value.Reason);
+        Assert.True(panel.Value.EdgeScore > 0);
+        Assert.Equal(1, panel.Value.Uniformity);
+    }
+
+    [Fact]
+    public void UniformWindowOrOneSeparatorGrowsNoPanel()
+    {
+        var gray = Blank();
+        var uniform = new RegionGrower(Frame(gray));
+        DrawColumn(gray, 60, 0, Origin.Height);
+        var oneLine = new RegionGrower(Frame(gray));
+
+        Assert.Null(uniform.Grow(Origin.X + 30, Origin.Y + 90, Origin));
+        Assert.Null(oneLine.Grow(Origin.X + 30, Origin.Y + 90, Origin));
+    }
+
+    [Fact]
+    public void CursorOutsideTheContainerGrowsNoPanel()
+    {
+        var gray = Blank();
+        DrawRow(gray, 20, 0, Origin.Width);
+        DrawColumn(gray, 60, 21, Origin.Height);
+        var grower = new RegionGrower(Frame(gray));
+        var window = new PixelRect(Origin.X + 100, Origin.Y, 140, Origin.Height);
+
+        Assert.Null(grower.Grow(Origin.X + 30, Origin.Y + 90, window));
+    }
+
+    [Fact]
+    public void DragRectangleAFewPixelsOffABorderLandsOnIt()
+    {
+        // A drawn box: columns 50 and 170, rows 30 and 120.
+        var gray = Blank();
+        DrawRow(gray, 30, 50, 171);
+        DrawRow(gray, 120, 50, 171);
+        DrawColumn(gray, 50, 30, 121);
+        DrawColumn(gray, 170, 30, 121);
+        var snapper = new EdgeSnapper(Frame(gray));
+
+        var snapped = snapper.Snap(PixelRect.FromLTRB(Origin.X + 54, Origin.Y + 27, Origin.X + 166, Origin.Y + 125));
+
+        Assert.Equal(PixelRect.FromLTRB(Origin.X + 51, Origin.Y + 29, Origin.X + 169, Origin.Y + 121), snapped);
+    }
+
+    [Fact]
+    public void DragRectangleWithNoStrongEdgeNearbyStaysAsItWas()
+    {
+        var snapper = new EdgeSnapper(Frame(Blank()));
+        var drag = new PixelRect(Origin.X + 40, Origin.Y + 30, 100, 80);
+
+        Assert.Equal(drag, snapper.Snap(drag));
+    }
+}
