@@ -27,14 +27,19 @@ public sealed class CaptureRulesTests
 
     private static GrayFrame Frame(byte[] gray) => new(gray, Origin.Width, Origin.Height, Origin);
 
-    [Fact]
-    public void PanelGrowsToTheSidebarSplitOffByOnePixelLines()
+    /// <summary>Toolbar line at row 20 across the window; sidebar line at column 60 below it.</summary>
+    private static GrayFrame SidebarWindow()
     {
-        // Toolbar line at row 20 across the window; sidebar line at column 60 below it.
         var gray = Blank();
         DrawRow(gray, 20, 0, Origin.Width);
         DrawColumn(gray, 60, 21, Origin.Height);
-        var grower = new RegionGrower(Frame(gray));
+        return Frame(gray);
+    }
+
+    [Fact]
+    public void PanelGrowsToTheSidebarSplitOffByOnePixelLines()
+    {
+        var grower = new RegionGrower(SidebarWindow());
 
         var panel = grower.Grow(Origin.X + 30, Origin.Y + 90, Origin);
 
@@ -60,10 +65,7 @@ public sealed class CaptureRulesTests
     [Fact]
     public void CursorOutsideTheContainerGrowsNoPanel()
     {
-        var gray = Blank();
-        DrawRow(gray, 20, 0, Origin.Width);
-        DrawColumn(gray, 60, 21, Origin.Height);
-        var grower = new RegionGrower(Frame(gray));
+        var grower = new RegionGrower(SidebarWindow());
         var window = new PixelRect(Origin.X + 100, Origin.Y, 140, Origin.Height);
 
         Assert.Null(grower.Grow(Origin.X + 30, Origin.Y + 90, window));
