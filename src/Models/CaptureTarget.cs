@@ -37,6 +37,7 @@ public sealed record CaptureTarget(
         CaptureLevel.Window => string.IsNullOrWhiteSpace(Title) ? $"窗口 {Bounds.Width}×{Bounds.Height}" : Title,
         CaptureLevel.Control => string.IsNullOrWhiteSpace(Detail) ? $"控件 {Bounds.Width}×{Bounds.Height}" : Detail,
         CaptureLevel.Panel => string.IsNullOrWhiteSpace(Title) ? "面板 · 推测" : Title,
+        CaptureLevel.Desktop => Title,
         _ => $"选区 {Bounds.Width}×{Bounds.Height}",
     };
 

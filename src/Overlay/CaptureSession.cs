@@ -154,7 +154,7 @@ public sealed class CaptureSession : IDisposable
 
         hook.LeftDown += OnPointerDown;
         hook.LeftUp += OnPointerUp;
-        hook.RightDown += Cancel;
+        hook.RightUp += Cancel;
         hook.Wheel += HandleWheel;
         _mouseHook = hook;
     }
@@ -228,9 +228,9 @@ public sealed class CaptureSession : IDisposable
 
         // 备用链路：左键已松开但手势尚未结算时，在这里结算。
         var leftDown = IsKeyDown(VkLeftButton);
-        // When the hook is missing or misses a release, this is the only path that ends a press or
-        // drag.
-        if (_leftDown || _dragging)
+        // When the hook is missing, this is the only path that ends a press or drag. With the hook,
+        // its LeftUp ends it: a press the hook swallowed never reaches the asynchronous key state.
+        if (_mouseHook is null && (_leftDown || _dragging))
         {
             if (!leftDown)
             {
@@ -737,8 +737,8 @@ public sealed class CaptureSession : IDisposable
     /// <summary>统一结算左键完成：拖拽结算为区域；收到单击且未拖过时结算为当前目标。</summary>
     private void FinishPointerGesture()
     {
-        // Both the hook's LeftUp and the poll fallback can end the same gesture. The first caller
-        // clears the flags, so the second one returns here and a gesture never commits twice.
+        // The first release clears the flags, so a release with no press in progress returns here
+        // and a gesture never commits twice.
         if (!_leftDown && !_dragging)
         {
             return;

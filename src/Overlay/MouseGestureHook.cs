@@ -8,7 +8,7 @@ namespace QSnapCraft.Overlay;
 /// <summary>
 /// WH_MOUSE_LL 低级鼠标钩子。安装在独立线程（STA + Dispatcher 消息泵）上，回调以 BeginInvoke
 /// 推送到 UI 线程执行，业务逻辑直接操作界面。左键按下/抬起、右键按下/抬起与滚轮被吞掉
-/// （返回非零），不会传给其他进程；移动等其余消息照常放行。
+/// （返回非零），不会传给其他进程；右键在抬起时才发出事件；移动等其余消息照常放行。
 /// </summary>
 public sealed class MouseGestureHook : IDisposable
 {
@@ -25,7 +25,7 @@ public sealed class MouseGestureHook : IDisposable
 
     public event Action<POINT>? LeftDown;
     public event Action<POINT>? LeftUp;
-    public event Action? RightDown;
+    public event Action? RightUp;
     public event Action<int>? Wheel;
 
     public MouseGestureHook(Dispatcher ui)
@@ -95,7 +95,7 @@ public sealed class MouseGestureHook : IDisposable
         {
             case NativeMethods.WM_LBUTTONDOWN:
             case NativeMethods.WM_LBUTTONUP:
-            case NativeMethods.WM_RBUTTONDOWN:
+            case NativeMethods.WM_RBUTTONUP:
             case NativeMethods.WM_MOUSEWHEEL:
                 NativeMethods.GetCursorPos(out POINT cursor);
                 // For WM_MOUSEWHEEL, offset 8 of the hook struct holds mouseData; the high word is
@@ -105,9 +105,10 @@ public sealed class MouseGestureHook : IDisposable
                     : 0;
                 Raise(message, cursor, delta);
                 return new IntPtr(1);
-            // Right button up is swallowed without raising an event, so the target never receives
-            // an up without its swallowed down.
-            case NativeMethods.WM_RBUTTONUP:
+            // Right button down is swallowed without raising an event; the cancel waits for the up,
+            // so the hook is still installed to swallow it and the target never receives an up
+            // without its swallowed down.
+            case NativeMethods.WM_RBUTTONDOWN:
                 return new IntPtr(1);
             default:
                 return NativeMethods.CallNextHookEx(_hook, nCode, wParam, lParam);
@@ -125,7 +126,7 @@ public sealed class MouseGestureHook : IDisposable
             {
                 case NativeMethods.WM_LBUTTONDOWN: LeftDown?.Invoke(cursor); break;
                 case NativeMethods.WM_LBUTTONUP: LeftUp?.Invoke(cursor); break;
-                case NativeMethods.WM_RBUTTONDOWN: RightDown?.Invoke(); break;
+                case NativeMethods.WM_RBUTTONUP: RightUp?.Invoke(); break;
                 case NativeMethods.WM_MOUSEWHEEL: Wheel?.Invoke(delta); break;
             }
         }));
