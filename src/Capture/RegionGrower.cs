@@ -5,7 +5,8 @@ namespace QSnapCraft.Capture;
 /// <summary>
 /// Grows, from the cursor, the part of a window that holds it: each side moves out one line at a
 /// time until that line is a separator the UI draws between its panes, or it reaches the window's
-/// edge. Works on the frozen frame's gray copy, in frame coordinates.
+/// edge. A separator is unbroken: nearly every pixel along it changes level across the line, which
+/// the short strokes of text never do. Works on the frozen frame's gray copy, in frame coordinates.
 /// </summary>
 internal sealed class RegionGrower
 {
@@ -19,10 +20,15 @@ internal sealed class RegionGrower
     /// </summary>
     private const double MinSeparatorScore = 12;
     /// <summary>
-    /// A separator scores at least 3 times the region's own texture, so busy content does not stop
-    /// a side.
+    /// A pixel changes level across the line when its two sides differ by at least this much, above
+    /// the noise of gradients and compression.
     /// </summary>
-    private const double SeparatorRatio = 3;
+    private const int MinLevelStep = 8;
+    /// <summary>
+    /// A separator changes level at 90% of the pixels along its span; text, made of strokes with
+    /// gaps, never does, so busy content does not stop a side.
+    /// </summary>
+    private const double MinContinuity = 0.9;
     /// <summary>
     /// Below 24 pixels wide or high the region is a button or a line of text, not a panel.
     /// </summary>
@@ -86,17 +92,8 @@ internal sealed class RegionGrower
                     continue;
                 }
 
-                double score;
-                if (vertical)
-                {
-                    var (from, to) = Widen(top, bottom, minY, maxY);
-                    score = _frame.VerticalScore(line, from, to);
-                }
-                else
-                {
-                    var (from, to) = Widen(left, right, minX, maxX);
-                    score = _frame.HorizontalScore(line, from, to);
-                }
+                var (from, to) = vertical ? Widen(top, bottom, minY, maxY) : Widen(left, right, minX, maxX);
+                var score = vertical ? _frame.VerticalScore(line, from, to) : _frame.HorizontalScore(line, from, to);
 
                 // The score compares the pixels either side of the line, so it peaks one pixel
                 // before a separator: the line scored strong is still the region's last.
@@ -108,8 +105,7 @@ internal sealed class RegionGrower
                     default: bottom = line + 1; break;
                 }
 
-                var texture = textureLines == 0 ? 0 : textureSum / textureLines;
-                if (score >= MinSeparatorScore && score >= texture * SeparatorRatio)
+                if (score >= MinSeparatorScore && Continuity(vertical, line, from, to) >= MinContinuity)
                 {
                     separators[side] = score;
                     open[side] = false;
@@ -137,6 +133,27 @@ internal sealed class RegionGrower
             separated.Average(side => separators[side]),
             1 / (1 + ownTexture),
             $"{string.Join("、", separated.Select(side => SideNames[side]))}侧分隔线围出");
+    }
+
+    /// <summary>
+    /// The share of from..to (exclusive) along the line whose pixels either side of it differ by at
+    /// least MinLevelStep; called only for a line that scored, so both sides lie in the frame.
+    /// </summary>
+    private double Continuity(bool vertical, int line, int from, int to)
+    {
+        var steps = 0;
+        for (var i = from; i < to; i++)
+        {
+            var change = vertical
+                ? _frame.At(line + 1, i) - _frame.At(line - 1, i)
+                : _frame.At(i, line + 1) - _frame.At(i, line - 1);
+            if (Math.Abs(change) >= MinLevelStep)
+            {
+                steps++;
+            }
+        }
+
+        return steps / (double)(to - from);
     }
 
     /// <summary>A span thinner than MinSpan is widened evenly around itself, within min..max.</summary>

@@ -51,6 +51,29 @@ public sealed class CaptureRulesTests
     }
 
     [Fact]
+    public void TextInAPaneDoesNotStopItsGrowth()
+    {
+        // Rows of glyph-like text in the content pane: dark strokes 1-2 px wide and 4-10 px high,
+        // a few per 8 px, with word gaps.
+        var gray = Blank();
+        DrawRow(gray, 20, 0, Origin.Width);
+        DrawColumn(gray, 60, 21, Origin.Height);
+        for (var row = 0; row < 6; row++)
+        {
+            for (var x = 70; x < 150 + 20 * (row % 3); x++)
+            {
+                if ((x / 6) % 5 == 4 || (x % 4 != 0 && x % 8 != 1)) continue;
+                for (var y = 30 + 22 * row; y < 34 + 22 * row + x % 7; y++) gray[y * Origin.Width + x] = 30;
+            }
+        }
+        var grower = new RegionGrower(Frame(gray));
+        var pane = new PixelRect(Origin.X + 61, Origin.Y + 21, Origin.Width - 61, Origin.Height - 21);
+
+        Assert.Equal(pane, grower.Grow(Origin.X + 72, Origin.Y + 32, Origin)?.Bounds);
+        Assert.Equal(pane, grower.Grow(Origin.X + 220, Origin.Y + 100, Origin)?.Bounds);
+    }
+
+    [Fact]
     public void UniformWindowOrOneSeparatorGrowsNoPanel()
     {
         var gray = Blank();
