@@ -28,13 +28,15 @@ public sealed class CaptureRulesTests
     private static GrayFrame Frame(byte[] gray) => new(gray, Origin.Width, Origin.Height, Origin);
 
     /// <summary>Toolbar line at row 20 across the window; sidebar line at column 60 below it.</summary>
-    private static GrayFrame SidebarWindow()
+    private static byte[] SidebarGray()
     {
         var gray = Blank();
         DrawRow(gray, 20, 0, Origin.Width);
         DrawColumn(gray, 60, 21, Origin.Height);
-        return Frame(gray);
+        return gray;
     }
+
+    private static GrayFrame SidebarWindow() => Frame(SidebarGray());
 
     [Fact]
     public void PanelGrowsToTheSidebarSplitOffByOnePixelLines()
@@ -55,9 +57,7 @@ public sealed class CaptureRulesTests
     {
         // Rows of glyph-like text in the content pane: dark strokes 1-2 px wide and 4-10 px high,
         // a few per 8 px, with word gaps.
-        var gray = Blank();
-        DrawRow(gray, 20, 0, Origin.Width);
-        DrawColumn(gray, 60, 21, Origin.Height);
+        var gray = SidebarGray();
         for (var row = 0; row < 6; row++)
         {
             for (var x = 70; x < 150 + 20 * (row % 3); x++)
