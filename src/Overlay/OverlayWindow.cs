@@ -88,7 +88,8 @@ public partial class OverlayWindow : Window
         double windowWidth = _monitor.Bounds.Width / _monitor.Scale;
         double windowHeight = _monitor.Bounds.Height / _monitor.Scale;
 
-        // With no region, the hole is the whole window, so all four shade pieces cover everything.
+        // With no region, the hole is the whole window, so no shade piece is drawn, as the summary
+        // says.
         if (region is null || region.Value.IsEmpty)
         {
             ApplyShade(0, 0, windowWidth, windowHeight);
@@ -111,10 +112,10 @@ public partial class OverlayWindow : Window
         double holeH = Math.Max(0, holeBottom - holeY);
 
         // A region that lies entirely on another monitor leaves this one fully shaded and without
-        // an outline.
+        // an outline: an empty hole at the origin lets the bottom piece cover the whole window.
         if (holeW <= 0 || holeH <= 0)
         {
-            ApplyShade(0, 0, windowWidth, windowHeight);
+            ApplyShade(0, 0, 0, 0);
             HideHighlight();
             return;
         }
