@@ -73,7 +73,7 @@ public sealed class HotkeyService : IDisposable
         foreach (var candidate in Candidates)
         {
             // Once one candidate is registered, later calls stop at once instead of registering a
-            // second combination under the same ID.
+            // second combination under the same ID, and report the registration they keep.
             if (_registered || _disposed)
             {
                 break;
@@ -104,6 +104,11 @@ public sealed class HotkeyService : IDisposable
             // 1409 = ERROR_HOTKEY_ALREADY_REGISTERED：已被系统或其他程序占用。
             var reason = error == 1409 ? "已被其他程序占用" : $"注册失败(err={error})";
             attempts.Add(candidate.Name + " " + reason);
+        }
+
+        if (_registered)
+        {
+            return true;
         }
 
         foreach (var line in attempts)
@@ -145,6 +150,12 @@ public sealed class HotkeyService : IDisposable
 
             var error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
             Log.Write($"HOTKEY popup {candidate.Name} 注册失败(err={error})");
+        }
+
+        // A popup hotkey registered by an earlier call stays registered.
+        if (_popupRegistered)
+        {
+            return true;
         }
 
         Log.Write("HOTKEY popup failed → 弹窗拦截只能用托盘菜单");
