@@ -29,7 +29,7 @@ public static class ClipboardService
             try
             {
                 // Native first: it does not touch WPF's clipboard machinery.
-                succeeded = NativeClipboard.TrySetImage(image, 8, 40);
+                succeeded = NativeClipboard.TrySetImage(image);
                 if (!succeeded)
                 {
                     Log.Write("CLIPBOARD 原生通路失败，回退 WPF Clipboard");

@@ -49,8 +49,8 @@ public static class DisplayManager {
         System.GC.KeepAlive(proc);
         if (result.Count == 0) {
             // 枚举失败的兜底：按主屏度量补一块，保证上层永远至少有一块可用的屏。
-            var w = System.Math.Max(1, NativeMethods.GetSystemMetrics(0 /* SM_CXSCREEN */));
-            var h = System.Math.Max(1, NativeMethods.GetSystemMetrics(1 /* SM_CYSCREEN */));
+            var w = System.Math.Max(1, NativeMethods.GetSystemMetrics(NativeMethods.SM_CXSCREEN));
+            var h = System.Math.Max(1, NativeMethods.GetSystemMetrics(NativeMethods.SM_CYSCREEN));
             var full = new PixelRect(0, 0, w, h);
             // A zero handle marks this synthetic monitor; FromPoint can then only reach it through
             // the Bounds.Contains fallback.
@@ -74,7 +74,7 @@ public static class DisplayManager {
 
     /// <summary>系统判定离该点最近的显示器；句柄对不上时退回包含该点的那一块。</summary>
     public static MonitorInfo FromPoint(int x, int y) {
-        var handle = NativeMethods.MonitorFromPoint(new POINT(x, y), 2u /* MONITOR_DEFAULTTONEAREST */);
+        var handle = NativeMethods.MonitorFromPoint(new POINT(x, y), NativeMethods.MONITOR_DEFAULTTONEAREST);
         // Returns null when the handle matches no cached monitor (e.g. a stale cache) and the
         // point lies outside every monitor, despite the non-nullable return type.
         return Monitors.FirstOrDefault(m => m.Handle == handle)

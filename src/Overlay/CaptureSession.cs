@@ -21,8 +21,6 @@ namespace QSnapCraft.Overlay;
 public sealed class CaptureSession : IDisposable
 {
     private const int VkLeftButton = 0x01;
-    private const int VkEscape = 0x1B;
-    private const int VkControl = 0x11;
     private const int DragThreshold = 5; // 物理像素
 
     // Ctrl 滚轮在目标链上跳转后会钉住当前项；钉住期间光标移动不足该距离视为抖动，
@@ -109,7 +107,7 @@ public sealed class CaptureSession : IDisposable
         }
 
         NativeMethods.GetCursorPos(out _cursor);
-        _controlMode = IsKeyDown(VkControl);
+        _controlMode = IsKeyDown(NativeMethods.VK_CONTROL);
         LogVisibleStack("before");
         foreach (var monitor in DisplayManager.Monitors)
         {
@@ -164,7 +162,6 @@ public sealed class CaptureSession : IDisposable
     /// </summary>
     private static void LogVisibleStack(string tag)
     {
-        const uint GwHwndNext = 2;
         var visible = new List<string>(32);
         var hidden = new List<string>(32);
         var hwnd = NativeMethods.GetTopWindow(IntPtr.Zero);
@@ -185,7 +182,7 @@ public sealed class CaptureSession : IDisposable
                 hidden.Add(item);
             }
 
-            hwnd = NativeMethods.GetWindow(hwnd, GwHwndNext);
+            hwnd = NativeMethods.GetWindow(hwnd, WindowStyles.GW_HWNDNEXT);
             total++;
         }
 
@@ -209,14 +206,14 @@ public sealed class CaptureSession : IDisposable
         }
 
         // Esc is read by polling; this makes it work even when no overlay has keyboard focus.
-        if (IsKeyDown(VkEscape))
+        if (IsKeyDown(NativeMethods.VK_ESCAPE))
         {
             Cancel();
             return;
         }
 
         // 每跳都以 GetAsyncKeyState 的物理按键状态为准，Ctrl 切换时重新探测。
-        var controlNow = IsKeyDown(VkControl);
+        var controlNow = IsKeyDown(NativeMethods.VK_CONTROL);
         if (controlNow != _controlMode)
         {
             // Toggling Ctrl drops any pin and probes again at once, so the mode change shows
