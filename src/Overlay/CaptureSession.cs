@@ -124,7 +124,7 @@ public sealed class CaptureSession : IDisposable
         UpdateTarget(_cursor.X, _cursor.Y);
         _pollTimer.Start();
         InstallMouseHook();
-        QSnapCraft.Diagnostics.Log.Write(
+        Log.Write(
             $"SESSION start monitors={DisplayManager.Monitors.Count} cursor={_cursor.X},{_cursor.Y} " +
             $"controlMode={_controlMode} elementPicker={_elementPickerEnabled} window={_windowTarget?.Bounds.ToString() ?? "-"}");
     }
@@ -375,14 +375,14 @@ public sealed class CaptureSession : IDisposable
             if (found.Bounds != _lastLoggedPanel)
             {
                 _lastLoggedPanel = found.Bounds;
-                QSnapCraft.Diagnostics.Log.Write($"GROW at={x},{y} → {found.Bounds}（{found.Reason}）");
+                Log.Write($"GROW at={x},{y} → {found.Bounds}（{found.Reason}）");
             }
         }
         else if (!_loggedGrowFailure)
         {
             _loggedGrowFailure = true;
             _lastLoggedPanel = default;
-            QSnapCraft.Diagnostics.Log.Write($"GROW at={x},{y} → 未生长出可信面板，保持窗口级");
+            Log.Write($"GROW at={x},{y} → 未生长出可信面板，保持窗口级");
         }
 
         return _growCached;
@@ -408,7 +408,7 @@ public sealed class CaptureSession : IDisposable
         _growerReady = true;
         var gray = EnsureGray();
         _grower = gray is null ? null : new RegionGrower(gray);
-        QSnapCraft.Diagnostics.Log.Write($"GROW 面板生长器 {(_grower is null ? "不可用" : "已就绪")}");
+        Log.Write($"GROW 面板生长器 {(_grower is null ? "不可用" : "已就绪")}");
     }
 
     /// <summary>推测面板目标：句柄、类名与进程沿用所在窗口，走现有层级显示与截取链路。</summary>
@@ -793,7 +793,7 @@ public sealed class CaptureSession : IDisposable
             _snapperReady = true;
             var gray = EnsureGray();
             _snapper = gray is null ? null : new EdgeSnapper(gray);
-            QSnapCraft.Diagnostics.Log.Write($"SNAP 边缘吸附 {(_snapper is null ? "不可用" : "已就绪")}");
+            Log.Write($"SNAP 边缘吸附 {(_snapper is null ? "不可用" : "已就绪")}");
         }
 
         if (_snapper is null || region.IsEmpty)
@@ -805,7 +805,7 @@ public sealed class CaptureSession : IDisposable
         if (snapped != region && snapped != _lastLoggedSnap)
         {
             _lastLoggedSnap = snapped;
-            QSnapCraft.Diagnostics.Log.Write($"SNAP {region} → {snapped}");
+            Log.Write($"SNAP {region} → {snapped}");
         }
 
         return snapped;
@@ -834,7 +834,7 @@ public sealed class CaptureSession : IDisposable
         }
 
         CloseOverlays();
-        QSnapCraft.Diagnostics.Log.Write($"CAPTURED {image.PixelWidth}x{image.PixelHeight} from region={region}");
+        Log.Write($"CAPTURED {image.PixelWidth}x{image.PixelHeight} from region={region}");
         Captured?.Invoke(image);
     }
 
@@ -846,7 +846,7 @@ public sealed class CaptureSession : IDisposable
         }
 
         CloseOverlays();
-        QSnapCraft.Diagnostics.Log.Write("CANCEL");
+        Log.Write("CANCEL");
         Cancelled?.Invoke();
     }
 
