@@ -94,7 +94,7 @@ public partial class ActivationWindow : Window
             _windowClosed = true;
             _countdownTimer.Stop();
             // 关闭窗口不等于放弃这笔单——待处理订单号已经落盘了，下次打开还会接着查。
-            RefreshPlannedNoUi();
+            LogPendingOrderOnClose();
         };
     }
 
@@ -417,7 +417,7 @@ public partial class ActivationWindow : Window
     /// <summary>
     /// 窗口关掉时还有订单在等结果，写一笔显式日志，方便区分「付了钱没收到码」和「根本没付钱」。
     /// </summary>
-    private void RefreshPlannedNoUi()
+    private void LogPendingOrderOnClose()
     {
         if (_outTradeNo is not null)
         {
