@@ -23,7 +23,6 @@ internal sealed class EdgeSnapper
     /// Any line within 85% of the strongest counts as a candidate; the nearest one wins.
     /// </summary>
     private const double NearBestRatio = 0.85;
-    private const int MinEdge = 16;
 
     private readonly GrayFrame _frame;
 
